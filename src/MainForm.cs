@@ -510,8 +510,14 @@ namespace MidiApiModeSwitcher
 
         private void OnToggleLanguage(object sender, EventArgs e)
         {
+            // ApplyLanguage refreshes the status, which sets the buttons back to the stored mode,
+            // so a choice not yet applied is put back afterwards.
+            int selected = SelectedMode();
             Str.Current = (Str.Current == Lang.En) ? Lang.ZhHant : Lang.En;
             ApplyLanguage();
+            rbMode0.Checked = (selected == 0);
+            rbMode1.Checked = (selected == 1);
+            rbMode2.Checked = (selected == 2);
         }
 
         private void OnRefresh(object sender, EventArgs e)
@@ -623,25 +629,27 @@ namespace MidiApiModeSwitcher
 
             try
             {
-                Process elevated = Process.Start(psi);
-                if (elevated == null)
+                using (Process elevated = Process.Start(psi))
                 {
-                    failureMessage = Str.T("Could not start the elevated helper.", "無法啟動提升權限的協助程序。");
+                    if (elevated == null)
+                    {
+                        failureMessage = Str.T("Could not start the elevated helper.", "無法啟動提升權限的協助程序。");
+                        return false;
+                    }
+                    // This blocks the UI thread until the helper exits, so the result is known before
+                    // the status is refreshed.
+                    elevated.WaitForExit();
+
+                    if (elevated.ExitCode == 0)
+                    {
+                        return true;
+                    }
+
+                    failureMessage = Str.T(
+                        "The change could not be written to the registry (exit code " + elevated.ExitCode + ").",
+                        "變更無法寫入登錄檔（結束代碼 " + elevated.ExitCode + "）。");
                     return false;
                 }
-                // This blocks the UI thread until the helper exits, so the result is known before
-                // the status is refreshed.
-                elevated.WaitForExit();
-
-                if (elevated.ExitCode == 0)
-                {
-                    return true;
-                }
-
-                failureMessage = Str.T(
-                    "The change could not be written to the registry (exit code " + elevated.ExitCode + ").",
-                    "變更無法寫入登錄檔（結束代碼 " + elevated.ExitCode + "）。");
-                return false;
             }
             catch (System.ComponentModel.Win32Exception ex)
             {

@@ -122,12 +122,15 @@ namespace MidiApiModeSwitcher.Tests
         {
             using (MainForm form = Open())
             {
+                // A choice not yet applied survives the switch.
+                Find<RadioButton>(form, "Mode 1").Checked = true;
                 Press(form, "中文");
                 Assert.Equal("MIDI API 模式切換工具", form.Text);
                 Assert.Equal("Mode 0 — 完整 Windows MIDI Services", Status(form, "目前模式"));
                 Assert.Equal("未設定（等同 Mode 0）", Status(form, "登錄檔值"));
                 Assert.Equal("midisrv 未安裝", Status(form, "MIDI 服務"));
-                Assert.Equal("這是大多數電腦建議的設定。", Note(form).Text);
+                Assert.True(Find<RadioButton>(form, "Mode 1").Checked);
+                Assert.StartsWith("以 Legacy 模式重新啟動後", Note(form).Text);
                 Assert.Equal(new List<string> { "（未偵測到 MIDI 埠）" }, PortLines(form));
                 Assert.NotNull(Find<Button>(form, "套用變更"));
 
