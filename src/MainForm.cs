@@ -702,7 +702,7 @@ namespace MidiApiModeSwitcher
             sb.AppendLine("=== MIDI API Mode Diagnostics ===");
             sb.AppendLine("Machine        : " + Environment.MachineName);
             sb.AppendLine("OS             : " + SystemProbe.OsDescription());
-            sb.AppendLine("Registry path  : HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Drivers32");
+            sb.AppendLine("Registry path  : " + MidiRegistry.DisplayPath);
             sb.AppendLine("UseLegacyMidi  : " + (stored.HasValue ? stored.Value.ToString(CultureInfo.InvariantCulture) : "(not set)"));
             // This uses the clamped currentMode from the last refresh, while the line above reads
             // the registry again.
