@@ -726,8 +726,7 @@ namespace MidiApiModeSwitcher
                 sb.AppendLine("  (none)");
             }
 
-            int i;
-            for (i = 0; i < inputs.Count; i++)
+            for (int i = 0; i < inputs.Count; i++)
             {
                 sb.AppendLine("  [" + i + "] " + inputs[i]);
             }
@@ -740,7 +739,7 @@ namespace MidiApiModeSwitcher
                 sb.AppendLine("  (none)");
             }
 
-            for (i = 0; i < outputs.Count; i++)
+            for (int i = 0; i < outputs.Count; i++)
             {
                 sb.AppendLine("  [" + i + "] " + outputs[i]);
             }
