@@ -55,8 +55,8 @@ namespace MidiApiModeSwitcher
 
         public static string T(string en, string zh)
         {
-            // Any language other than En, including the default value of Current, selects the
-            // Chinese text.
+            // Any language other than En selects the Chinese text; Current starts as En, its
+            // default value.
             return Current != Lang.En ? zh : en;
         }
     }
